@@ -517,7 +517,7 @@ namespace KComm.Connections
                             }
 
                             datapointer = (_packetSize - 6) * packetnumber;// We go to the desired pointer to go on sending
-                            callFilePacketWasSend(packetnumber, len / packetsize, null);
+                            callFilePacketWasSend(packetnumber, (int)Math.Ceiling((double)len / (_packetSize - 6)), null);
                             break; //We move on to the next packet
                         }
                     }
