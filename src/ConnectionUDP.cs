@@ -115,6 +115,7 @@ namespace KComm.Connections
             {
                 if (IsForceLocalPort && ForcedLocalPortValue > 0)
                 {
+                    if (udpSock != null) udpSock.Close();
                     ForcedLocalPortValue = 0;
                     Connect(); // Retry without forced port
                     return;
@@ -126,7 +127,7 @@ namespace KComm.Connections
 
         void UDP_OnReceive(IAsyncResult result)
         {
-            if (!_isConnected)
+            if (udpSock.Client == null)
                 return;
             try
             {
@@ -192,7 +193,7 @@ namespace KComm.Connections
 
                 if (AccumulateBuffer != null)
                 {
-                    AccumulateBuffer.Append(Encoding.ASCII.GetString(_answer));
+                    AccumulateBuffer.Append(Encoding.ASCII.GetString(data));
                 }
                 OnReceivedEvent();
 
@@ -513,6 +514,13 @@ namespace KComm.Connections
                             if (!receivedpacket.HasValue && packetnumber % roundpacket != 0 &&
                                 protocol is Protocol3000 && !(protocol as Protocol3000).BytesToString(_answer).Contains(len.ToString()))
                             {
+                                if (retries == 0)
+                                {
+                                    callFilePacketWasSend(0, 0, "UDP Response Time Out");
+                                    return "Time Out";
+                                }
+                                retries--;
+                                _answer = new byte[0];
                                 continue;
                             }
 
@@ -775,6 +783,7 @@ namespace KComm.Connections
         public override bool isSecure()
         {
             bool retvalue = false;
+            protocol.securityReceived = Protocol.SECURITY.NONE;
 
             // Send for secure process
             Send(protocol.security());

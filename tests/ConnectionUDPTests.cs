@@ -130,12 +130,19 @@ namespace KComm.Tests
             Assert.True(connection.ping());
             Assert.True(connected);
 
-            ConnectionUDP nobody = Connected(FreePort());
+            int port = FreePort();
+            ConnectionUDP nobody = Connected(port);
             bool error = false;
             nobody.ConnectionError += () => error = true;
             Assert.False(nobody.ping());
             Assert.True(error);
             Assert.False(nobody.isConnected());
+
+            // A device that comes up later is found by the next ping
+            using (Device late = new Device(port))
+            {
+                Assert.True(nobody.ping());
+            }
             nobody.Disconnect();
         }
 
@@ -145,6 +152,12 @@ namespace KComm.Tests
             Assert.False(connection.isSecure());
             Assert.Contains("SECUR 1 OK", connection.SendWaitResponse("#SECUR 1\r"));
             Assert.True(connection.isSecure());
+
+            // Changed by another client: the next query asks the device again
+            ConnectionUDP other = Connected(device.Port);
+            other.SendWaitResponse("#SECUR 0\r");
+            other.Disconnect();
+            Assert.False(connection.isSecure());
         }
 
         [Fact]
@@ -190,7 +203,7 @@ namespace KComm.Tests
         }
 
         [Fact]
-        public void SendFileWaitResponseEndsOnTheDeviceError()
+        public void SendFileWaitResponseEndsOnTheDeviceErrorOrAnAnswerThatAcknowledgesNothing()
         {
             string error = null;
             connection.FilePacketWasSend += (packet, total, message) => error = message;
@@ -199,6 +212,28 @@ namespace KComm.Tests
             Assert.Contains("ERR", connection.SendFileWaitResponse(Bytes(100)));
             Assert.StartsWith("ERR", error);
             Assert.False(File.Exists("small.bin"));
+
+            // A device that answers each packet without its number: the packet is sent again until the retries run out
+            using (UdpClient other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                ConnectionUDP toOther = Connected(((IPEndPoint)other.Client.LocalEndPoint).Port);
+                int packets = 0;
+                Task.Run(() =>
+                {
+                    IPEndPoint from = null;
+                    while (true)
+                    {
+                        other.Receive(ref from);
+                        packets++;
+                        other.Send(Encoding.ASCII.GetBytes("~01@LOAD OK\r\n"), 13, from);
+                    }
+                });
+                Task<string> upload = Task.Run(() => toOther.SendFileWaitResponse(Bytes(100)));
+                Assert.True(upload.Wait(5000));
+                Assert.Equal("Time Out", upload.Result);
+                Assert.Equal(4, packets);
+                toOther.Disconnect();
+            }
         }
 
         [Fact]
@@ -257,6 +292,15 @@ namespace KComm.Tests
 
             Assert.Equal(new[] { "~01@A 1 OK\r\n", "~01@B 2 OK\r\n" }, received);
             Assert.Equal("~01@A 1 OK\r\n~01@B 2 OK\r\n", connection.AccumulateBuffer.ToString());
+
+            // An answer in several datagrams is gathered once
+            connection.AccumulateBuffer = new StringBuilder();
+            connection.SendWaitResponseBuffer(Encoding.ASCII.GetBytes("#HELP\r"), "@B", 2);
+            while (received.Count < 7)
+            {
+                Assert.True(arrived.WaitOne(1000));
+            }
+            Assert.Equal("~01@HELP\r\n~01@SECUR\r\n~01@PROT-VER\r\n~01@A\r\n~01@B\r\n", connection.AccumulateBuffer.ToString());
         }
 
         [Fact]
