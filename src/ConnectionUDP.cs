@@ -324,9 +324,9 @@ namespace KComm.Connections
 
                     packet[0] = (byte)(packetnumber / 256);
                     packet[1] = (byte)(packetnumber % 256);
-                    byte[] lungth = BitConverter.GetBytes(datalen + 2);
-                    packet[2] = lungth[1];
-                    packet[3] = lungth[0];
+                    byte[] lengthBytes = BitConverter.GetBytes(datalen + 2);
+                    packet[2] = lengthBytes[1];
+                    packet[3] = lengthBytes[0];
 
                     Array.Copy(data, index, packet, 4, datalen);
 
@@ -414,18 +414,18 @@ namespace KComm.Connections
 
                     datalen = Math.Min(_packetSize - 6, len - datapointer);
 
-                    byte[] data2 = new byte[datalen + 6];
+                    byte[] packet = new byte[datalen + 6];
 
-                    data2[0] = (byte)(((packetnumber % roundpacket) / 256));
-                    data2[1] = (byte)(((packetnumber % roundpacket) % 256));
-                    byte[] lungth = BitConverter.GetBytes(datalen + 2);
-                    data2[2] = lungth[1];
-                    data2[3] = lungth[0];
+                    packet[0] = (byte)(((packetnumber % roundpacket) / 256));
+                    packet[1] = (byte)(((packetnumber % roundpacket) % 256));
+                    byte[] lengthBytes = BitConverter.GetBytes(datalen + 2);
+                    packet[2] = lengthBytes[1];
+                    packet[3] = lengthBytes[0];
 
-                    Array.Copy(data, datapointer, data2, 4, datalen);
+                    Array.Copy(data, datapointer, packet, 4, datalen);
 
-                    data2[4 + datalen] = 0;//crc high
-                    data2[5 + datalen] = 0;//crc low
+                    packet[4 + datalen] = 0;//crc high
+                    packet[5 + datalen] = 0;//crc low
 
                     int retries = ForceRetryNum > 0 ? ForceRetryNum : 3;
                     while (true)
@@ -433,7 +433,7 @@ namespace KComm.Connections
 
                         Utils.writeToLogFile("Sending Packet : " + packetnumber);
 
-                        bytessend = udpSock.Send(data2, datalen + 6, iep);
+                        bytessend = udpSock.Send(packet, datalen + 6, iep);
 
                         int ackTimeOut = ForceAcknowledgmentTimeOutInSec > 0 ? ForceAcknowledgmentTimeOutInSec : 3;
                         maxWait = DateTime.Now.AddSeconds(ackTimeOut);
