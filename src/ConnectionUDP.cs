@@ -3,7 +3,6 @@ using KComm.Parameters;
 using KComm.Protocols;
 using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -60,7 +59,7 @@ namespace KComm.Connections
         {
             try
             {
-                udpParams = ((ConnectionParamsUDP)param);
+                udpParams = (ConnectionParamsUDP)param;
                 if (!isParametersValid(udpParams))
                 {
                     throw new Exception("There are incorrect parameters");
@@ -76,8 +75,7 @@ namespace KComm.Connections
 
         bool isParametersValid(ConnectionParamsUDP udpParams)
         {
-            bool isValid = true;
-            return isValid;
+            return true;
         }
 
         public override void Connect()
@@ -151,8 +149,7 @@ namespace KComm.Connections
                     {
                         if (KMessage.SynchSendWaitForXLine.kMsgReceiverSenderHelper.strbuilder != null)
                         {
-                            var dataconcat = data.Take(data.Length);
-                            mesg_content = DataEncoding.GetString(dataconcat.ToArray());
+                            mesg_content = DataEncoding.GetString(data);
                             KMessage.SynchSendWaitForXLine.kMsgReceiverSenderHelper.strbuilder.Append(mesg_content);
                             KMessage.SynchSendWaitForXLine.kMsgReceiverSenderHelper.lastReceptionTime = DateTime.Now;
                             KMessage.SynchSendWaitForXLine.kMsgReceiverSenderHelper._mrEvnt.Set();
@@ -394,7 +391,6 @@ namespace KComm.Connections
                 int datapointer = 0;
                 int len = data.Length;
                 int datalen = 0;
-                int packetsize = _packetSize + 6;
                 DateTime maxWait;
 
                 int roundpacket = (int)Math.Pow(2, 16);
@@ -447,8 +443,7 @@ namespace KComm.Connections
 
                                 if (returnCode.Contains("ERR"))
                                 {
-                                    string error = "";
-                                    error = returnCode.Substring(returnCode.IndexOf("ERR"));
+                                    string error = returnCode.Substring(returnCode.IndexOf("ERR"));
 
                                     Utils.writeToLogFile("ERROR : " + error);
 
@@ -491,8 +486,7 @@ namespace KComm.Connections
                         else
                         {
                             Utils.writeToLogFile("Response:" + Encoding.ASCII.GetString(_answer));
-                            int? receivedpacket;
-                            receivedpacket = null;
+                            int? receivedpacket = null;
 
                             if (protocol is Protocol3000)
                             {
@@ -683,7 +677,7 @@ namespace KComm.Connections
 
         public override void Send(byte[] data)
         {
-            Debug.Print("Send " + System.Text.Encoding.ASCII.GetString(data));
+            Debug.Print("Send " + Encoding.ASCII.GetString(data));
             try
             {
                 udpSock.Send(data, data.Length, iep);
